@@ -3,16 +3,6 @@ using BepInEx.Configuration;
 
 namespace GK2Perf
 {
-    /// <summary>
-    /// The order of each enum's members must match the labels given to Choice, since the menu
-    /// converts between them by position.
-    /// </summary>
-    internal enum ShadowChoice { Game, Fitted, Consoles, Hard, Off }
-    internal enum RenderChoice { Game, Full, PixelArt }
-    internal enum SnapChoice { Game, Off }
-    internal enum ShadingChoice { Game, Half, Low, Off }
-    internal enum LampChoice { Game, Full, NoShadows, Faked }
-
     internal sealed class MenuOption
     {
         public string Key;

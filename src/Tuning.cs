@@ -8,6 +8,10 @@ namespace GK2Perf
 {
 	// The patches, at the game's own moments. Whatever is not one of the options below is the game's own, whatever the config says.
 
+	/// <summary>
+	/// The order of each enum's members must match the labels given to Choice, since the menu
+	/// converts between them by position.
+	/// </summary>
 	internal enum ShadowChoice { Game, Fitted, Console, Hard, Off }
 	internal enum RenderChoice { Game, Full, PixelArt }
 	internal enum ShadingChoice { Game, HalfResolution, Low, Off }
