@@ -14,8 +14,8 @@ namespace Cinemachine
 {
     public class CinemachineBrain : MonoBehaviour
     {
-        public enum UpdateMethod { FixedUpdate, LateUpdate, SmartUpdate }
-        public enum BrainUpdateMethod { FixedUpdate, LateUpdate }
+        public enum UpdateMethod { LateUpdate }
+        public enum BrainUpdateMethod { LateUpdate }
 
         public UpdateMethod m_UpdateMethod = UpdateMethod.LateUpdate;
         public BrainUpdateMethod m_BlendUpdateMethod = BrainUpdateMethod.LateUpdate;
@@ -31,7 +31,7 @@ namespace HorizonBasedAmbientOcclusion
 {
     public class HBAO : MonoBehaviour
     {
-        public enum Quality { Lowest, Low, Medium, High, Highest }
+        public enum Quality { Lowest, Medium }
         public enum Resolution { Full, Half }
 
         Quality quality = Quality.Medium;

@@ -9,7 +9,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
-public enum GamePlatform { Pc, PS5, XboxSeries }
+public enum GamePlatform { Pc, PS5 }
 public enum PlatformShadowMode { Disabled, Unity, NGSS }
 public enum PlatformUnityShadowPreset { Low, Console, High }
 public enum PlatformRenderMode { Full, PixelArt }
@@ -333,7 +333,7 @@ public static class GameLevel
 
 namespace LazyBearTechnology
 {
-    public enum GameKey { Left, Right, Up, Down }
+    public enum GameKey { Left, Right }
 
     public class LazyWidgetDataBase { }
 

@@ -9,8 +9,8 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum HideFlags { HideAndDontSave = 61 }
+    public enum FindObjectsSortMode { None }
 
     public class Object
     {
@@ -267,7 +267,6 @@ namespace UnityEngine
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
-        public override string ToString() => $"({x:0.00}, {y:0.00}, {z:0.00})";
     }
 
     public struct Vector4
@@ -342,7 +341,7 @@ namespace UnityEngine
     }
 
     public enum ShadowQuality { Disable, HardOnly, All }
-    public enum ShadowResolution { Low, Medium, High, VeryHigh }
+    public enum ShadowResolution { Medium, High, VeryHigh }
 
     public static class QualitySettings
     {
@@ -377,7 +376,7 @@ namespace UnityEngine
         public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
     }
 
-    public enum LightType { Spot, Directional, Point }
+    public enum LightType { Directional, Point }
     public enum LightShadows { None, Hard, Soft }
 
     public sealed class Light : Behaviour
@@ -387,7 +386,7 @@ namespace UnityEngine
         public int shadowCustomResolution = -1;
     }
 
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
+    public enum RigidbodyInterpolation { None }
 
     public sealed class Rigidbody : Component
     {
@@ -413,8 +412,8 @@ namespace UnityEngine
         public static string graphicsDeviceName => "Null Device";
     }
 
-    public enum FontStyle { Normal, Bold }
-    public enum TextAnchor { UpperLeft, UpperRight }
+    public enum FontStyle { Bold }
+    public enum TextAnchor { UpperRight }
     public enum EventType { Repaint, Layout }
 
     public sealed class Event

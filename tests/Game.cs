@@ -21,7 +21,7 @@ namespace GK2Perf.Tests
 
         public Game()
         {
-            Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory("gk2perf").FullName);
+            Directory.SetCurrentDirectory(AppContext.BaseDirectory);
             ConfigFile = Path.Combine("BepInEx", "config", "com.gk2perf.performance.cfg");
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigFile));
             File.WriteAllText(ConfigFile, "[Graphics]\nShadows = Fitted\nAmbientShading = HalfResolution\n\n[Display]\nFpsCounter = true\n");
