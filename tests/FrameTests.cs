@@ -19,6 +19,8 @@ namespace GK2Perf.Tests
             body.position = new Vector3(1.01f, 0f, 2.013f);
         }
 
+        // Where the camera follows the body to, unrounded.
+        Vector3 Exact => body.position + CameraSystem.Instance.ActiveCameraController.offset;
         Vector3 PlayerView => body.GetComponentInChildren<PlayerView>(true).transform.position;
         static Vector4 Shader(string name) => UnityEngine.Shader.GetGlobalVector(UnityEngine.Shader.PropertyToID(name));
 
@@ -27,7 +29,7 @@ namespace GK2Perf.Tests
         {
             PerfSettings.PixelSnapping.Value = SnapChoice.Off;
             Engine.Frame();
-            var exact = body.position + new Vector3(0f, 20f, -20f);
+            var exact = Exact;
             var dropped = Vector3.Scale(exact - VisualConsts.GetRoundedPosXYZ(exact, 2, 1), VisualConsts.XYZ_STEP_INV);
             Assert.Equal(exact, camera.position);
             Assert.Equal(body.position, PlayerView);
@@ -38,7 +40,7 @@ namespace GK2Perf.Tests
         [Fact]
         public void OnGameBothRoundAndInPixelArtTheCameraDoes()
         {
-            var exact = body.position + new Vector3(0f, 20f, -20f);
+            var exact = Exact;
             Engine.Frame();
             Assert.Equal(VisualConsts.GetRoundedPosXYZ(exact, 2, 1), camera.position);
             Assert.Equal(VisualConsts.GetRoundedPosXYZ(body.position, 1, 1), PlayerView);
