@@ -134,12 +134,13 @@ namespace GK2Perf
 			// Forced so the heights measured below include the added rows.
 			LayoutRebuilder.ForceRebuildLayoutImmediate((RectTransform)window.transform);
 
-			// The outermost block from the option rows up that is still shorter than the screen.
+			// The outermost block from the option rows up that is still shorter than the screen, or the rows' own block when
+			// even that is taller.
 			RectTransform block = null;
 			// The climb keeps overwriting the block, so the last one still under the bound wins,
 			// which is the outermost.
 			for (var node = rows; node != null && node != window.transform; node = node.parent)
-				if (node is RectTransform rt && HeightOnScreen(rt, canvasRect) < screen * 0.99f)
+				if (node is RectTransform rt && (node == rows || HeightOnScreen(rt, canvasRect) < screen * 0.99f))
 					block = rt;
 			if (block == null)
 				yield break;

@@ -67,6 +67,18 @@ namespace GK2Perf.Tests
         }
 
         [Fact]
+        public void RowsTallerThanTheScreenAtTheFirstOpeningAreShrunk()
+        {
+            window.Init();
+            var copy = Object.Instantiate(window.gameObject, window.transform.parent, false).GetComponent<UIGameSettingsWindow>();
+            var row = copy.GetComponentInChildren<UISwitchButton>(true).transform.parent;
+            Object.Instantiate(row.gameObject, row.parent, false);
+            game.Logged(() => { copy.Open(new LazyWidgetDataBase()); Engine.Frame(); });
+            copy.gameObject.SetActive(false);
+            Assert.Equal(1015.2f / 1152f, row.parent.localScale.y, 4);
+        }
+
+        [Fact]
         public void WithoutAGraphicsSwitchTheFpsRowIsCopiedAndWithNeitherNone()
         {
             var copy = Object.Instantiate(window.gameObject, window.transform.parent, false).GetComponent<UIGameSettingsWindow>();
