@@ -65,6 +65,9 @@ namespace GK2Perf
 					localized.IgnoreLocalize = true;
 
 				var button = item.GetComponentInChildren<UISwitchButton>(true);
+				// A switch copied alone still points at the Graphics row's header: cleared, so the copy doesn't rename it.
+				if (HeaderLabel(button) != null && !HeaderLabel(button).transform.IsChildOf(item.transform))
+					HeaderLabel(button) = null;
 
 				// A copy carries the model's custom gamepad directions: reset them.
 				var navigation = NavigationItem(button);
