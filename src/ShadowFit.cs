@@ -49,11 +49,11 @@ namespace GK2Perf
 		// The farthest point, along the view, where the camera's four corners meet a plane a little below the camera's ground point.
 		private static float? Measure()
 		{
-			var cam = WorldCamera();
-			if (cam == null || !cam.isActiveAndEnabled)
+			var camera = WorldCamera();
+			if (camera == null || !camera.isActiveAndEnabled)
 				return null;
 
-			var camera = cam.transform;
+			var view = camera.transform;
 			// The plane is lowered so that ground below the camera's ground point still lies
 			// inside the range.
 			var groundHeight = cameras.CameraGroundPos.y - LowerGround;
@@ -62,13 +62,13 @@ namespace GK2Perf
 			var reach = 0f;
 			foreach (var corner in Corners)
 			{
-				var ray = cam.ViewportPointToRay(corner);
+				var ray = camera.ViewportPointToRay(corner);
 				// A corner that finds no ground is a view that goes to the horizon.
 				if (!ground.Raycast(ray, out var distance))
 					return MaxDistance;
 
 				// Measured along the view direction.
-				reach = Mathf.Max(reach, Vector3.Dot(ray.GetPoint(distance) - camera.position, camera.forward));
+				reach = Mathf.Max(reach, Vector3.Dot(ray.GetPoint(distance) - view.position, view.forward));
 			}
 			return reach;
 		}
