@@ -74,15 +74,13 @@ namespace GK2Perf
 				if (navigation != null)
 					navigation.ResetCustomDirections();
 
-				// A copy per pass, so each switch's callback sets its own option.
-				var chosen = option;
-				button.Initialize(i => chosen.Set(i), chosen.Labels, chosen.Get(), chosen.Header, decreaseKeys, increaseKeys, false);
+				button.Initialize(i => option.Set(i), option.Labels, option.Get(), option.Header, decreaseKeys, increaseKeys, false);
 
 				// The header gets the option's text; without a header field, it is the first label that isn't the amount.
 				var header = HeaderLabel(button) ?? item.GetComponentsInChildren<TextMeshProUGUI>(true)
 					.FirstOrDefault(t => t != AmountLabel(button));
 				if (header != null)
-					header.text = chosen.Header;
+					header.text = option.Header;
 			}
 
 			Plugin.Log.LogInfo($"Added {PerfSettings.Menu.Length} options to the Settings window (copies of '{Path(row, window.transform)}', "
