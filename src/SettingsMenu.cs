@@ -230,7 +230,7 @@ namespace GK2Perf
 	}
 
 	// The rows show the current values at each opening.
-	[HarmonyPatch(typeof(UIGameSettingsWindow), nameof(UIGameSettingsWindow.Open), typeof(LazyBearTechnology.LazyWidgetDataBase))]
+	[HarmonyPatch(typeof(UIGameSettingsWindow), nameof(UIGameSettingsWindow.Open), typeof(LazyWidgetDataBase))]
 	internal static class ShowSettingsRows
 	{
 		private static void Postfix(UIGameSettingsWindow __instance)
