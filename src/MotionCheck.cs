@@ -61,7 +61,7 @@ namespace GK2Perf
         {
             // Folds the frame cap and vsync into one number, so a change to either restarts the
             // measurement instead of mixing samples taken under different pacing.
-            int pacing = Application.targetFrameRate * MaxLogs + QualitySettings.vSyncCount;
+            int pacing = Application.targetFrameRate * 10 + QualitySettings.vSyncCount;
             // Clearing nextSample lets the new pacing be measured at once rather than after the
             // pause.
             if (pacing != measuredPacing) { measuredPacing = pacing; Restart(); nextSample = 0f; }
