@@ -542,7 +542,7 @@ namespace UnityEngine.SceneManagement
         public string name;
     }
 
-    public enum LoadSceneMode { Single, Additive }
+    public enum LoadSceneMode { Single }
 
     public static class SceneManager
     {
